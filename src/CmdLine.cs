@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Mimerex
+namespace Mimerex.ImportAD.Util
 {
 	public class CmdLine : IDisposable
 	{

@@ -3,7 +3,7 @@ using System.DirectoryServices;
 using System.Text.RegularExpressions;
 using System.DirectoryServices.ActiveDirectory;
 using System.IO;
-using ImportPortraitsFiles;
+using Mimerex.ImportPortraitsFiles;
 
 
 namespace Mimerex.ImportAD

@@ -4,8 +4,7 @@ using System.Data.SqlClient;
 using System.DirectoryServices;
 using System.Data;
 using System.Globalization;
-using Mimerex.AdLdap;
-using Mimerex.ImportAD.Util.CmdLine;
+using static Mimerex.ImportAD.Util.CmdLine;
 using Mimerex.ImportAD.Util;
 
 namespace Mimerex.ImportAD

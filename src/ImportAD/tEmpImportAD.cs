@@ -189,7 +189,7 @@ namespace Mimerex.ImportAD
                                 string tdSid = AD.SidToString(trustedDomainDe.Properties["securityIdentifier"].Value);
                                 // A missing trustAttributes value is treated as 0, which maps to
                                 // Unknown.
-                                int tdTrustAttributes = AD.ParamIntOrNull(trustedDomainDe, "trustAttributes") ?? 0;
+                                int tdTrustAttributes = AD.ParamIntOrNull(trustedDomainDe, "trustAttributes") as int? ?? 0;
                                 
                                 TrustType tdTrustType = TrustType.Unknown;
                                 // Only exact enum values are accepted; a value with extra bits set
