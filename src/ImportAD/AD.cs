@@ -433,9 +433,8 @@ namespace Mimerex.ImportAD
 		{
 			long high = (int)adsLargeInteger.GetType().InvokeMember("HighPart", BindingFlags.GetProperty, null, adsLargeInteger, null);
 			long low = (int)adsLargeInteger.GetType().InvokeMember("LowPart", BindingFlags.GetProperty, null, adsLargeInteger, null);
-			// The low part is read as a signed int. When its top bit is set, adding it subtracts
-			// 2^32 from the result.
-			return (high << 32) + low;
+			// The low part is read as a signed int and added as its unsigned 32 bits.
+			return (high << 32) + (uint)low;
 		}
 
 		public static object ParamImgOrNull(DirectoryEntry de, string paramName)
