@@ -156,7 +156,7 @@ CREATE VIEW vClass AS SELECT intClassId, txtClass, bComputer FROM tblClass;
 
 CREATE TABLE tblIcon (intIconId INT AUTO_INCREMENT PRIMARY KEY, uid INT);
 
--- Kinds of property; KindDataTypeId 1 text, 2 date, 3 float. intKindCode 144 is the account state
+-- Kinds of property; KindDataTypeId 1 text, 2 date, 3 float. intKindCode 144 is the account-disabled flag
 -- (its tblKindValue rows: KindValueBehaviorId 1 and 0); changes of kind 146 are not logged.
 CREATE TABLE tblKind (
     intKindId INT PRIMARY KEY,
@@ -269,12 +269,15 @@ INSERT INTO tblKind (intKindId, txtName, intKindCode, KindDataTypeId) VALUES
     (4, 'E-mail', 104, 1),
     (5, 'Department', 105, 1),
     (6, 'Created', 106, 2),
-    (7, 'Account', 144, 1),
+    (7, 'Account disabled', 144, 1),
     (8, 'Last found', 108, 1),
     (9, 'Logon count', 109, 3),
     (10, 'Operating system', 110, 1),
-    (11, 'Description', 111, 1);
-INSERT INTO tblKindValue (lintKindId, txtValue, KindValueBehaviorId) VALUES (7, 'Enabled', 1), (7, 'Disabled', 0);
+    (11, 'Description', 111, 1),
+    (12, 'Last logon', 112, 2),
+    (13, 'Password set', 113, 2),
+    (14, 'Hire date', 114, 2);
+INSERT INTO tblKindValue (lintKindId, txtValue, KindValueBehaviorId) VALUES (7, 'Yes', 1), (7, 'No', 0);
 
 INSERT INTO tblADMap (txtADClass, txtADAttr, lintClassId, lintKindId, bolKey) VALUES
     ('user', 'sAMAccountNameWithDomain', 7, 1, 1),
@@ -284,6 +287,9 @@ INSERT INTO tblADMap (txtADClass, txtADAttr, lintClassId, lintKindId, bolKey) VA
     ('user', 'userAccountControl', 7, 7, 0),
     ('user', 'lastFound', 7, 8, 0),
     ('user', 'logonCount', 7, 9, 0),
+    ('user', 'lastLogonTimestamp', 7, 12, 0),
+    ('user', 'pwdLastSet', 7, 13, 0),
+    ('user', 'extensionAttribute1', 7, 14, 0),
     ('computer', 'Mimerex.computerName', 5, 2, 1),
     ('computer', 'whenCreated', 5, 6, 0),
     ('computer', 'userAccountControl', 5, 7, 0),
