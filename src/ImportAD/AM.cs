@@ -272,7 +272,7 @@ order by Prio asc"
                         pNodeId = MapAdGuid2NodeId[de.Parent.Guid.ToString()];
                     }
                 }
-                nodeId = Db.CreateObject(Class.Folder, AD.ParamStringOrEmpty(de, "cn"), pNodeId, g);
+                nodeId = Db.CreateObject(Class.Folder, AD.ParamStringOrEmpty(de, "name"), pNodeId, g);
             }
 
             // Recorded for both new and found units, so that children processed later can be
