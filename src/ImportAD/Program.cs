@@ -546,7 +546,7 @@ Copyright (c) 2017 MIMEREX, spol. s r.o.
             {
                 // The connection string is set before the database checks below, which need it.
                 Db.ConString = ConnectionString;
-                if (CmdLine[CmdParam.UserMap].IsPresent)
+                if (CmdLine.MapCmdLineParameter.OverrideMap.Count > 0)
                 {
                     if (!CmdLine[CmdParam.UserMap].CheckValues())
                     {

@@ -22,7 +22,14 @@ namespace ImportAD.Tests
             string conn = Database.Fresh("j9_usermap");
             const string sql = @"SELECT p.sPerson, p.sPersonPersonalNumber, a.sAccount, c.CostCenter, c.Extension, c.HireDate FROM tPerson p
                 JOIN tAccount a ON a.iAccountId = p.liAccountId JOIN tPersonCust c ON c.liPersonId = p.iPersonId ORDER BY p.sPerson";
-            var (code, output) = Run.ImportAD(null, "/adpath", Sales, "/conn", conn, "/users", "/usermap", "Company=AD.company",
+            object seed = Database.Query("j9_usermap", "SELECT COUNT(*) FROM tPerson")[0][0];
+            // A custom column that tColumn does not list stops the run before any person is written.
+            var (code, output) = Run.ImportAD(null, "/adpath", Sales, "/conn", conn, "/users", "/usermap", "@tPersonCust.Nope=AD.mail");
+            Assert.Equal(1, code);
+            Assert.Contains("Target can be one of the following values: Company, PersonalNumber or custom item in @tPersonCust.Item format", output);
+            Assert.Equal(seed, Database.Query("j9_usermap", "SELECT COUNT(*) FROM tPerson")[0][0]);
+
+            (code, output) = Run.ImportAD(null, "/adpath", Sales, "/conn", conn, "/users", "/usermap", "Company=AD.company",
                 "/usermap", "PersonalNumber=AD.employeeID", "/usermap", "@tPersonCust.CostCenter=AD.department",
                 "/usermap", "@tPersonCust.Extension='42'", "/usermap", "@tPersonCust.HireDate=AD.whenCreated");
             Assert.Equal(0, code);
