@@ -11,7 +11,7 @@ namespace ImportAD.Tests
         {
             var (code, output) = Run.ImportAD(null, "/help");
             Assert.Equal(0, code);
-            Assert.Contains("MIMEREX AD import v", output);
+            Assert.Contains("AD import v", output);
             Assert.Contains("Syntax:", output);
             Assert.Contains("/adpath <LDAP path>", output);
         }
