@@ -654,10 +654,10 @@ AND NOT (INFORMATION_SCHEMA.COLUMNS.DATA_TYPE = 'int' AND bUseColumnValue = 1)";
                 if (iRoleID == 0)
                 {
                     // A bare row is inserted first, and the update below fills in its name and
-                    // GUID. scope_identity runs in a new command but on the same connection.
-                    com.CommandText = "insert into tRole (dRoleCreated,bRoleEveryone) values (GETUTCDATE(),0)";
-                    com.ExecuteNonQuery();
-                    iRoleID = int.Parse(new SqlCommand("select scope_identity()", Con).ExecuteScalar().ToString());
+                    // GUID. scope_identity runs in the insert's batch, the scope it reads.
+                    com.CommandText = @"insert into tRole (dRoleCreated,bRoleEveryone) values (GETUTCDATE(),0)
+select scope_identity()";
+                    iRoleID = int.Parse(com.ExecuteScalar().ToString());
                     Log(String.Format("Role not exists...creating new. ID: {0}", iRoleID));
                 }
                 else

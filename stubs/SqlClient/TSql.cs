@@ -42,6 +42,9 @@ namespace System.Data.SqlClient
             // Literals and quoted names are set aside as «n» so that no rewrite touches them.
             var quoted = new List<string>();
             string s = Quoted.Replace(tsql, m => { quoted.Add(m.Value); return "«" + (quoted.Count - 1) + "»"; });
+            // scope_identity() is the identity that this batch inserted: NULL in a batch with no insert.
+            if (!Regex.IsMatch(s, @"\binsert\b", Opt))
+                s = Regex.Replace(s, @"\bscope_identity\s*\(\s*\)", "NULL", Opt);
             foreach (var (re, to) in Words)
                 s = re.Replace(s, to);
             // '+' next to a string literal joins strings.
