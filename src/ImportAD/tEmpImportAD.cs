@@ -391,15 +391,15 @@ namespace Mimerex.ImportAD
             }
 
             Log("Exploring trusts...");
-            return ExploreTrusts(StartDomain, searchedSid);
+            return ExploreTrusts(StartDomain, searchedSid, new HashSet<string> { StartDomain.SID });
         }
 
         /// <summary>
         /// Depth-first walk over trusts. Each domain is added to the cache before it is compared or
-        /// descended into, so a trust loop cannot recurse forever, and a domain already cached is
-        /// never walked again in a later search.
+        /// descended into, and each is descended into once a search (walked), so a trust loop
+        /// cannot recurse forever, while a domain cached by an earlier search is walked again.
         /// </summary>
-        private static KnownDomain ExploreTrusts(KnownDomain domain, string searchedSid)
+        private static KnownDomain ExploreTrusts(KnownDomain domain, string searchedSid, HashSet<string> walked)
         {
             Log("Exploring trust for domain: " + domain.FQDN);
             // TrustedDomains triggers the directory search for this domain on first access.
@@ -422,17 +422,17 @@ namespace Mimerex.ImportAD
                     // is it domain we are looking for?
                     if (newDomain.SID == searchedSid)
                         return newDomain;
+                }
 
-                    // Only forest trusts are followed further; the trusts of a child or
-                    // unknown-type domain are not read during this search.
-                    if (domain.GetTrustType(newDomain.SID) == KnownDomain.TrustType.Forrest)
-                    {
-                        // for forrest explore deeper
-                        Log("TrustType is forrest, exploring deeper...");
-                        KnownDomain retDomain = ExploreTrusts(newDomain, searchedSid);
-                        if (retDomain != null)
-                            return retDomain;
-                    }
+                // Only forest trusts are followed further; the trusts of a child or
+                // unknown-type domain are not read during this search.
+                if (walked.Add(newDomain.SID) && domain.GetTrustType(newDomain.SID) == KnownDomain.TrustType.Forrest)
+                {
+                    // for forrest explore deeper
+                    Log("TrustType is forrest, exploring deeper...");
+                    KnownDomain retDomain = ExploreTrusts(newDomain, searchedSid, walked);
+                    if (retDomain != null)
+                        return retDomain;
                 }
             }
 

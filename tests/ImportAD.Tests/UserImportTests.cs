@@ -17,6 +17,21 @@ namespace ImportAD.Tests
         static (int Code, string Out) Users(string db, string path, params string[] more) =>
             Run.ImportAD(null, new[] { "/adpath", "LDAP://" + path, "/server", "127.0.0.1", "/db", db, "/users" }.Concat(more).ToArray());
 
+        /// <summary>Runs /users as Users does, against the directory text ldif.</summary>
+        static (int Code, string Out) UsersIn(string ldif, string db, string path, params string[] more)
+        {
+            string file = Path.Combine(Path.GetTempPath(), $"users-{Guid.NewGuid():N}.ldif");
+            File.WriteAllText(file, ldif);
+            try
+            {
+                return Run.ImportAD(file, new[] { "/adpath", "LDAP://" + path, "/server", "127.0.0.1", "/db", db, "/users" }.Concat(more).ToArray());
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         static string One(string db, string sql, params object[] args) =>
             Database.Query(db, sql, args).Select(r => r[0] as string).SingleOrDefault() ?? "";
 
@@ -127,16 +142,40 @@ namespace ImportAD.Tests
         {
             const string db = "j8_fsp";
             Database.Fresh(db);
-            Assert.Equal(0, Users(db, Sales).Code);
+            // Sales also holds Lena Vogel of branch.local, which partner.local trusts; her principal comes
+            // after Karl Berg's, whose domain is found first.
+            string karl = "member: " + string.Format(Fsp, "S-1-5-21-4000-5000-6000-1105"), lena = "S-1-5-21-7100-7200-7300-1106";
+            string ldif = File.ReadAllText(Run.SampleLdif).Replace(karl, karl + "\nmember: " + string.Format(Fsp, lena)) + $@"
+dn: {string.Format(Fsp, lena)}
+objectClass: foreignSecurityPrincipal
+objectSid: {lena}
+
+dn: CN=branch.local,DC=partner,DC=local
+objectClass: trustedDomain
+securityIdentifier: S-1-5-21-7100-7200-7300
+trustAttributes: 32
+
+dn: DC=branch,DC=local
+objectClass: domain
+objectSid: S-1-5-21-7100-7200-7300
+
+dn: CN=Lena Vogel,DC=branch,DC=local
+objectClass: user
+cn: Lena Vogel
+sAMAccountName: lvogel
+objectSid: {lena}
+objectGUID: b4a0c000-0000-4000-8000-000000001106
+";
+            Assert.Equal(0, UsersIn(ldif, db, Sales).Code);
             Assert.Equal("PARTNER\\kberg|partner.local/Users/Karl Berg|9a40e000-0000-4000-8000-000000001105", One(db,
                 "select concat_ws('|', SamAccountName, sPersonAdPath, sPersonAdGuid) from tPerson where sPerson='Karl Berg'"));
-            Assert.Contains("Karl Berg", Members(db, "Sales"));
+            Assert.Equal("Ann Lee,John Smith,Karl Berg,Lena Vogel,Peter Novak", Members(db, "Sales"));
 
             Database.Query(db, "insert into AdTrustedDomain (DomainName, Skip) values ('partner.local', 1)");
-            var (code, output) = Users(db, Sales);
+            var (code, output) = UsersIn(ldif, db, Sales);
             Assert.Equal(0, code);
             Assert.Contains($"Warning: Skipped ForeignSecurityPrincipal \"LDAP://{string.Format(Fsp, "S-1-5-21-4000-5000-6000-1105")}\" (due settings).", output);
-            Assert.Equal("Ann Lee,John Smith,Peter Novak", Members(db, "Sales"));
+            Assert.Equal("Ann Lee,John Smith,Lena Vogel,Peter Novak", Members(db, "Sales"));
             Assert.Equal("Karl Berg", One(db, "select Member from RoleMembershipLog where OperationId=2"));
         }
 
@@ -163,21 +202,12 @@ namespace ImportAD.Tests
                 string.Join("\n", sids.Select(s => "member: " + string.Format(Fsp, s))));
             foreach (string s in sids)
                 ldif += $"\ndn: {string.Format(Fsp, s)}\nobjectClass: top\nobjectClass: foreignSecurityPrincipal\ncn: {s}\nobjectSid: {s}\n";
-            string file = Path.Combine(Path.GetTempPath(), $"fsp-{Guid.NewGuid():N}.ldif");
-            File.WriteAllText(file, ldif);
-            try
-            {
-                var (code, output) = Run.ImportAD(file, "/adpath", "LDAP://" + Sales, "/server", "127.0.0.1", "/db", db, "/users");
-                Assert.Equal(0, code);
-                Assert.DoesNotContain("S-1-5-11,", output);
-                Assert.Contains($"Warning: Unknown domain for FSP: LDAP://{string.Format(Fsp, sids[1])}. FSP was skipped.", output);
-                Assert.Contains($"Warning: Skipped nonexisting ForeignSecurityPrincipal \"LDAP://{string.Format(Fsp, sids[2])}\".", output);
-                Assert.Equal("Ann Lee,John Smith,Peter Novak", Members(db, "Sales"));
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+            var (code, output) = UsersIn(ldif, db, Sales);
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("S-1-5-11,", output);
+            Assert.Contains($"Warning: Unknown domain for FSP: LDAP://{string.Format(Fsp, sids[1])}. FSP was skipped.", output);
+            Assert.Contains($"Warning: Skipped nonexisting ForeignSecurityPrincipal \"LDAP://{string.Format(Fsp, sids[2])}\".", output);
+            Assert.Equal("Ann Lee,John Smith,Peter Novak", Members(db, "Sales"));
         }
     }
 
