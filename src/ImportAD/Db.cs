@@ -1564,19 +1564,19 @@ where intNodeId=@nodeId";
                 string cmd = "set nocount on\r\ncreate table #man (PerId int primary key, ManagerAdPath nvarchar(1024) collate database_default)";
                 foreach (int perId in Managers.Keys)
                 {
-                    if (i == 0)
-                        cmd += "\r\ninsert #man values ";
                     // A null DN is stored as NULL, so the update below clears that person's
                     // manager. A DN that converts to an empty path is skipped and leaves the
                     // current manager untouched.
-                    if (Managers[perId] == null)
+                    string managerAdPath = Managers[perId] == null ? null : AD.DNtoPath(Managers[perId]);
+                    // Skipping with continue, before any insert is begun, does not advance i, so
+                    // skipped people do not count toward the per-INSERT row limit.
+                    if (managerAdPath != null && managerAdPath.Length == 0) continue;
+                    if (i == 0)
+                        cmd += "\r\ninsert #man values ";
+                    if (managerAdPath == null)
                         cmd += String.Format("({0},NULL),", perId);
                     else
                     {
-                        string managerAdPath = AD.DNtoPath(Managers[perId]);
-                        // Skipping with continue does not advance i, so skipped people do not
-                        // count toward the per-INSERT row limit.
-                        if (managerAdPath.Length == 0) continue;
                         // The path is embedded as an N'' literal, so single quotes are doubled.
                         // For example, O'Neil becomes O''Neil.
                         cmd += String.Format("({0},N'{1}'),", perId, managerAdPath.Replace("'", "''"));

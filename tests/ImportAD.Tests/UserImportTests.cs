@@ -259,7 +259,7 @@ objectGUID: b4a0c000-0000-4000-8000-000000001106
         }
 
         [Fact]
-        public void SetPersonManagers_NullClearsTheManager_DnWithQuoteFindsItsPerson()
+        public void SetPersonManagers_NullClearsTheManager_DnWithNoPathSkipped_DnWithQuoteFindsItsPerson()
         {
             string db = InProcess.Init();
             int manager = Person(db, "manager", ", sPersonAdPath", $"corp.local/Users/O'Neil {Tag}");
@@ -269,7 +269,8 @@ objectGUID: b4a0c000-0000-4000-8000-000000001106
             Console.SetOut(output);
             try
             {
-                Db.SetPersonManagers(new Dictionary<int, string> { [person] = null });
+                // A DN with no path (skipped) first, and as the last entry.
+                Db.SetPersonManagers(new Dictionary<int, string> { [manager] = "O=Elsewhere", [person] = null, [-1] = "O=Elsewhere" });
                 Assert.Equal(DBNull.Value, Column(db, "liPersonManagerPersonId", person));
                 Db.SetPersonManagers(new Dictionary<int, string> { [person] = $"CN=O'Neil {Tag},CN=Users,DC=corp,DC=local" });
                 Assert.Equal(manager, Column(db, "liPersonManagerPersonId", person));
