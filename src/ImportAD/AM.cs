@@ -233,8 +233,8 @@ order by Prio asc"
             }
 
             // Records the computer's node id in a temporary table when the AddToTempTable switch
-            // is on.
-            if (AddToTempTable)
+            // is on; a disabled computer that was not created has none.
+            if (AddToTempTable && nodeId > 0)
             {
                 Db.AddComputerToTmpTable(nodeId);
             }
