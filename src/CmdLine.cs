@@ -60,8 +60,10 @@ namespace Mimerex.ImportAD.Util
 					{
 						// A quoted value ends at the first lone quote, and doubled quotes inside
 						// it become one quote: "'O''Hara'" gives "O'Hara". ESC holds each doubled
-						// pair while the closing quote is found.
+						// pair while the closing quote is found; a value without one is an error.
 						property = property.Replace("''", "\x1B");
+						if (property.IndexOf('\'', 1) == -1)
+							throw new Exception("Property must be either 'Static value' or AD.LDAP_Property");
 						property = property.Substring(1, property.IndexOf('\'', 1) - 1);
 						property = property.Replace("\x1B", "'");
 						element = new Mimerex.ImportAD.Db.MapElement(property, true);
