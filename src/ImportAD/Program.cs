@@ -195,7 +195,8 @@ Copyright (c) 2017 MIMEREX, spol. s r.o.
         {
             if (ShowProgress)
             {
-                Console.WriteLine(str);
+                Console.Write(str.PadRight(nLastRetStrLen) + "\r");
+                nLastRetStrLen = str.Length;
             }
         }
 

@@ -69,8 +69,11 @@ namespace ImportAD.Tests
             {
                 var (code, output) = Run.ImportAD(null, "/adpath", "LDAP://OU=Sales,DC=corp,DC=local", "/conn", conn, "/objects", "users", "/progress", "/log", log);
                 Assert.Equal(0, code);
-                foreach (string line in new[] { "Contacting AD controller...", "> OrganizationalUnit selected", "> Processing objects:", "  User: Ann Lee", "  Org. unit: Europe", "done" })
+                foreach (string line in new[] { "Contacting AD controller...", "> OrganizationalUnit selected" })
                     Assert.Contains(line + Environment.NewLine, output);
+                // Each entry goes back to the line's start, and "done" overwrites the last one.
+                Assert.Contains("> Processing objects:" + Environment.NewLine + "  User: Ann Lee\r  User: Peter Novak\r  Org. unit: Europe\r" +
+                    "  User: Eva Horvath\rdone" + new string(' ', 15) + Environment.NewLine, output);
                 Assert.DoesNotContain("It can take several minutes", output);
 
                 string[] lines = File.ReadAllLines(log).Where(l => l.StartsWith("[")).ToArray();
