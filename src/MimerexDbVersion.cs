@@ -13,12 +13,12 @@ namespace Mimerex
 			using(SqlCommand cmd = new SqlCommand("SELECT * FROM tDb", con))
 			using(SqlDataReader dr = cmd.ExecuteReader())
 			{
-				// Only the first row of tDb is read.
-				dr.Read();
+				// Only the first row of tDb is read; with none, the version is 0.
+				bool hasRow = dr.Read();
 				// A missing or non-int iDbVersion yields 0. Only version 100 stores the real
 				// version text in the Version column; any other number is compared as its decimal
 				// string.
-				int iDbVersion = dr["iDbVersion"] as int? ?? 0;
+				int iDbVersion = hasRow ? dr["iDbVersion"] as int? ?? 0 : 0;
 				if (iDbVersion == 100)
 					DbVersion = dr["Version"].ToString();
 				else
