@@ -141,13 +141,13 @@ namespace Mimerex.ImportAD
 			// A server named in the object's path is preferred; otherwise the DNS domain name is
 			// used to locate RootDSE.
 			string ldapPath = dcName.Length > 0 ? dcName : dnsDomainName;
-			DirectoryEntry rootDSE = new DirectoryEntry(string.Format("LDAP://{0}/RootDSE", ldapPath), UserName, UserPswd);
+			using DirectoryEntry rootDSE = new DirectoryEntry(string.Format("LDAP://{0}/RootDSE", ldapPath), UserName, UserPswd);
 			Log("Connected to RootDSE");
 			string configurationNamingContext = rootDSE.Properties["configurationNamingContext"][0].ToString();
 			Log("ConfigurationNamingContext={0}", configurationNamingContext);
-			DirectoryEntry partitionsContainer = new DirectoryEntry(string.Format("LDAP://{0}/cn=Partitions,", ldapPath) + configurationNamingContext, UserName, UserPswd);
+			using DirectoryEntry partitionsContainer = new DirectoryEntry(string.Format("LDAP://{0}/cn=Partitions,", ldapPath) + configurationNamingContext, UserName, UserPswd);
 			Log("Connected to Partitions, starting DS...");
-			DirectorySearcher ds = new DirectorySearcher(partitionsContainer);
+			using DirectorySearcher ds = new DirectorySearcher(partitionsContainer);
 			ds.SearchScope = SearchScope.OneLevel;
 			ds.PropertiesToLoad.Add("netbiosname");
 			// Looks up the crossRef object in the Partitions container whose dnsRoot matches the
@@ -543,7 +543,8 @@ namespace Mimerex.ImportAD
 			{
 				ds.PageSize = 1000;
 				Log("Starting directory searcher...");
-				foreach (SearchResult sr in ds.FindAll())
+				using SearchResultCollection results = ds.FindAll();
+				foreach (SearchResult sr in results)
 				{
 					ret.Add(sr.Path);
 				}

@@ -202,7 +202,7 @@ namespace Mimerex.ImportAD
 			using (DirectoryEntry root = new DirectoryEntry(searchRoot, AD.UserName, AD.UserPswd))
 			using (DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(objectClass=trustedDomain)")))
 			{
-				SearchResultCollection res = searcher.FindAll();
+				using SearchResultCollection res = searcher.FindAll();
 				foreach (SearchResult r in res)
 				{
 					Log(string.Format("Found trustedDomain: {0}", r.Path));

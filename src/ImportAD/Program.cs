@@ -302,7 +302,8 @@ Copyright (c) 2017 MIMEREX, spol. s r.o.
             {
                 // Each child is reopened with the run's credentials so its class and properties
                 // are read with the same bind as the parent.
-                AdObject childaod = new AdObject(child.Path, AD.UserName, AD.UserPswd);
+                using AdObject childaod = new AdObject(child.Path, AD.UserName, AD.UserPswd);
+                child.Dispose();
                 string strCN = childaod.Properties["name"].Value.ToString();
                 AdObject.AdClass ch_class = childaod.Class;
                 switch (ch_class)

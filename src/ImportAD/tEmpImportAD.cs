@@ -178,7 +178,8 @@ namespace Mimerex.ImportAD
                 {
                     using (DirectorySearcher trustedDomainsSearcher = new DirectorySearcher(root, String.Format("(objectClass=trustedDomain)")))
                     {
-                        foreach (SearchResult trustedDomain in trustedDomainsSearcher.FindAll())
+                        using SearchResultCollection trustedDomains = trustedDomainsSearcher.FindAll();
+                        foreach (SearchResult trustedDomain in trustedDomains)
                         {
                             Log(this.FQDN + ": Found trustedDomain: " + trustedDomain.Path);
                             using (DirectoryEntry trustedDomainDe = new DirectoryEntry(trustedDomain.Path, this.Credentials.UserName, this.Credentials.UserPswd))

@@ -99,7 +99,7 @@ namespace System.DirectoryServices
         public ResultPropertyCollection Properties { get; }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         readonly List<SearchResult> results;
 
@@ -111,6 +111,10 @@ namespace System.DirectoryServices
         public IEnumerator GetEnumerator()
         {
             return results.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
