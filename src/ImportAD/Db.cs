@@ -988,7 +988,7 @@ select RoleId,PersonId from @mem;", Con))
             // as they were on knownDomain.
             using (SqlCommand comm = new SqlCommand("select top 1 Hostname,Skip from AdTrustedDomain where lower(DomainName)=@fqdn order by [Order]", Con))
             {
-                comm.Parameters.Add("fqdn", SqlDbType.NVarChar, 32).Value = knownDomain.FQDN.ToLower();
+                comm.Parameters.Add("fqdn", SqlDbType.NVarChar, 255).Value = knownDomain.FQDN.ToLower();
                 using (SqlDataReader dr = comm.ExecuteReader())
                 {
                     while (dr.Read())
