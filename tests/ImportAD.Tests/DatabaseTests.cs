@@ -2,16 +2,16 @@ using Xunit;
 
 namespace ImportAD.Tests
 {
-    /// <summary>J3: the database check, against MariaDB through the SQL Server stand-in.</summary>
+    /// <summary>The database check, against MariaDB through the SQL Server stand-in.</summary>
     public class DatabaseTests
     {
         [Theory]
-        [InlineData("j3_server")]
-        [InlineData("j3_conn")]
+        [InlineData("version_server")]
+        [InlineData("version_conn")]
         public void VersionCheckPassesOnFreshDatabaseAndStopsOnOtherVersion(string db)
         {
             string conn = Database.Fresh(db);
-            string[] args = db == "j3_server"
+            string[] args = db == "version_server"
                 ? new[] { "/adpath", "LDAP://OU=Nope,DC=corp,DC=local", "/server", "127.0.0.1", "/db", db, "/users" }
                 : new[] { "/adpath", "LDAP://OU=Nope,DC=corp,DC=local", "/conn", conn, "/users" };
 

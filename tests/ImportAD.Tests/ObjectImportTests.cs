@@ -5,7 +5,7 @@ using Xunit;
 namespace ImportAD.Tests
 {
     /// <summary>
-    /// J11 (/objects: asset nodes and their properties) and J12 (/log, /progress), and the node
+    /// /objects (asset nodes and their properties) and /log, /progress, and the node
     /// rules they rest on: GUID before name, property conversions, the flat depth limit.
     /// </summary>
     [Collection("Directory")]
@@ -26,7 +26,7 @@ namespace ImportAD.Tests
         [Fact]
         public void ObjectsBecomeNodesInTheirOusWithPropertiesAndASecondRunMatchesThem()
         {
-            string conn = Database.Fresh("j11_objects");
+            string conn = Database.Fresh("objects");
             string[] args = { "/adpath", Root, "/conn", conn, "/objects", "users,computers,ou", "/datetimeformat", "ddMMyyyy" };
             var (code, output) = Run.ImportAD(null, args);
             Assert.Equal(0, code);
@@ -34,37 +34,37 @@ namespace ImportAD.Tests
             // The import folder is created; disabled Eva Horvath and SALES-PC02 are not.
             const string nodes = "AD import/34/ Administrator/7/AD import John Smith/7/AD import SRV01/5/AD import Sales/30/AD import "
                 + "Ann Lee/7/Sales Peter Novak/7/Sales SALES-PC01/5/Sales Europe/30/Sales";
-            Assert.Equal(nodes, Nodes("j11_objects"));
-            Assert.Equal("AD import,Sales,Ann Lee", Database.Query("j11_objects", @"SELECT GROUP_CONCAT(a.txtName ORDER BY a.intNodeId) FROM tblNodeParent np
+            Assert.Equal(nodes, Nodes("objects"));
+            Assert.Equal("AD import,Sales,Ann Lee", Database.Query("objects", @"SELECT GROUP_CONCAT(a.txtName ORDER BY a.intNodeId) FROM tblNodeParent np
                 JOIN tblNode n ON n.intNodeId = np.lintNodeId JOIN tblNode a ON a.intNodeId = np.lintParentNodeId WHERE n.txtName = 'Ann Lee'")[0][0]);
-            Assert.Equal("05. 03. 2021", Prop("j11_objects", 6, "Hire date"));
-            Assert.Equal(1, Count("j11_objects", "SELECT COUNT(*) FROM tblLog WHERE lintNodeId = 6 AND txtLog = @p0", "Property 'Hire date' changed from '' to '05. 03. 2021'"));
+            Assert.Equal("05. 03. 2021", Prop("objects", 6, "Hire date"));
+            Assert.Equal(1, Count("objects", "SELECT COUNT(*) FROM tblLog WHERE lintNodeId = 6 AND txtLog = @p0", "Property 'Hire date' changed from '' to '05. 03. 2021'"));
 
             (code, _) = Run.ImportAD(null, args);
             Assert.Equal(0, code);
-            Assert.Equal(nodes, Nodes("j11_objects"));
+            Assert.Equal(nodes, Nodes("objects"));
         }
 
         [Fact]
         public void AComputerPathAloneGoesUnderObjectParentId()
         {
-            string conn = Database.Fresh("j11_computer");
-            Database.Query("j11_computer", "INSERT INTO tblNode (intNodeId, lintClassId, txtName) VALUES (500, 30, 'Assets'); INSERT INTO tblNodeParent VALUES (500, 500)");
+            string conn = Database.Fresh("objects_computer");
+            Database.Query("objects_computer", "INSERT INTO tblNode (intNodeId, lintClassId, txtName) VALUES (500, 30, 'Assets'); INSERT INTO tblNodeParent VALUES (500, 500)");
             var (code, output) = Run.ImportAD(null, "/adpath", "LDAP://CN=SRV01,CN=Computers,DC=corp,DC=local", "/conn", conn,
                 "/objects", "computers", "/objectparentid", "500");
             Assert.Equal(0, code);
             Assert.Contains("Import was finished successfully", output);
-            Assert.Equal("Assets/30/ SRV01/5/Assets", Nodes("j11_computer"));
-            Assert.Equal("SRV01", Prop("j11_computer", 501, "Computer name"));
-            Assert.Equal(2, Count("j11_computer", "SELECT COUNT(*) FROM tblNodeParent WHERE lintNodeId = 501 AND lintParentNodeId IN (500, 501)"));
+            Assert.Equal("Assets/30/ SRV01/5/Assets", Nodes("objects_computer"));
+            Assert.Equal("SRV01", Prop("objects_computer", 501, "Computer name"));
+            Assert.Equal(2, Count("objects_computer", "SELECT COUNT(*) FROM tblNodeParent WHERE lintNodeId = 501 AND lintParentNodeId IN (500, 501)"));
         }
 
         [Fact]
         public void LogNamesTimeAndCallerAndProgressPrintsTheSteps()
         {
-            string conn = Database.Fresh("j12_log");
+            string conn = Database.Fresh("objects_log");
             // Relative, so that it is not read as a switch; the child runs in this directory.
-            string log = $"j12_{Guid.NewGuid():N}.log";
+            string log = $"import_{Guid.NewGuid():N}.log";
             try
             {
                 var (code, output) = Run.ImportAD(null, "/adpath", "LDAP://OU=Sales,DC=corp,DC=local", "/conn", conn, "/objects", "users", "/progress", "/log", log);

@@ -5,7 +5,7 @@ using Xunit;
 namespace ImportAD.Tests
 {
     /// <summary>
-    /// J9 (/usermap) and J10 (portraits, locale): the person data that /users writes besides the
+    /// /usermap, portraits and locale: the person data that /users writes besides the
     /// standard columns, and the typed values of custom person columns.
     /// </summary>
     [Collection("Directory")]
@@ -19,15 +19,15 @@ namespace ImportAD.Tests
         [Fact]
         public void UsermapLinksCompanySetsPersonalNumberAndTypedCustomColumns()
         {
-            string conn = Database.Fresh("j9_usermap");
+            string conn = Database.Fresh("usermap");
             const string sql = @"SELECT p.sPerson, p.sPersonPersonalNumber, a.sAccount, c.CostCenter, c.Extension, c.HireDate FROM tPerson p
                 JOIN tAccount a ON a.iAccountId = p.liAccountId JOIN tPersonCust c ON c.liPersonId = p.iPersonId ORDER BY p.sPerson";
-            object seed = Database.Query("j9_usermap", "SELECT COUNT(*) FROM tPerson")[0][0];
+            object seed = Database.Query("usermap", "SELECT COUNT(*) FROM tPerson")[0][0];
             // A custom column that tColumn does not list stops the run before any person is written.
             var (code, output) = Run.ImportAD(null, "/adpath", Sales, "/conn", conn, "/users", "/usermap", "@tPersonCust.Nope=AD.mail");
             Assert.Equal(1, code);
             Assert.Contains("Target can be one of the following values: Company, PersonalNumber or custom item in @tPersonCust.Item format", output);
-            Assert.Equal(seed, Database.Query("j9_usermap", "SELECT COUNT(*) FROM tPerson")[0][0]);
+            Assert.Equal(seed, Database.Query("usermap", "SELECT COUNT(*) FROM tPerson")[0][0]);
 
             (code, output) = Run.ImportAD(null, "/adpath", Sales, "/conn", conn, "/users", "/usermap", "Company=AD.company",
                 "/usermap", "PersonalNumber=AD.employeeID", "/usermap", "@tPersonCust.CostCenter=AD.department",
@@ -35,21 +35,21 @@ namespace ImportAD.Tests
             Assert.Equal(0, code);
             Assert.Contains("Import was finished successfully", output);
             Assert.Equal("Ann Lee,1001,Corp s.r.o.,Sales,42,2023-01-15 08:30 | Eva Horvath,1003,Corp s.r.o.,Sales,42,2023-02-01 08:30 | "
-                + "Peter Novak,1002,Corp s.r.o.,Sales,42,2023-01-15 08:35", People("j9_usermap", sql));
-            Assert.Equal(1L, Database.Query("j9_usermap", "SELECT COUNT(*) FROM tAccount")[0][0]);
+                + "Peter Novak,1002,Corp s.r.o.,Sales,42,2023-01-15 08:35", People("usermap", sql));
+            Assert.Equal(1L, Database.Query("usermap", "SELECT COUNT(*) FROM tAccount")[0][0]);
 
             // A second run with a static company relinks everyone to a new company row; the personal
             // number and the custom columns, not mapped this time, keep their values.
             (code, _) = Run.ImportAD(null, "/adpath", Sales, "/conn", conn, "/users", "/usermap", "Company='Acme'");
             Assert.Equal(0, code);
             Assert.Equal("Ann Lee,1001,Acme,Sales,42,2023-01-15 08:30 | Eva Horvath,1003,Acme,Sales,42,2023-02-01 08:30 | "
-                + "Peter Novak,1002,Acme,Sales,42,2023-01-15 08:35", People("j9_usermap", sql));
+                + "Peter Novak,1002,Acme,Sales,42,2023-01-15 08:35", People("usermap", sql));
         }
 
         [Fact]
         public void PortraitsWithHashUnlessNoportraitsAndLocaleFromLanguageElseCountry()
         {
-            string conn = Database.Fresh("j10_portraits");
+            string conn = Database.Fresh("portraits");
             const string sql = @"SELECT sPerson, IFNULL(iPersonLocaleId, ''), IFNULL(TO_BASE64(PersonPortrait), ''), IFNULL(PersonPortraitHash, '')
                 FROM tPerson WHERE sPerson IN ('Ann Lee', 'Peter Novak', 'Eva Horvath', 'John Smith') ORDER BY sPerson";
             string[] args = { "/adpath", "LDAP://DC=corp,DC=local", "/conn", conn, "/users" };
@@ -57,15 +57,15 @@ namespace ImportAD.Tests
             Assert.Equal(0, code);
             Assert.Contains("Import was finished successfully", output);
             // John: preferredLanguage en; Ann: cs; Peter and Eva: only countryCode 203, 703.
-            Assert.Equal("Ann Lee,1029,, | Eva Horvath,1051,, | John Smith,1033,, | Peter Novak,1029,,", People("j10_portraits", sql));
+            Assert.Equal("Ann Lee,1029,, | Eva Horvath,1051,, | John Smith,1033,, | Peter Novak,1029,,", People("portraits", sql));
 
             // An update fills the portraits (thumbnailPhoto, else jpegPhoto) but keeps a locale already set.
-            Database.Query("j10_portraits", "UPDATE tPerson SET iPersonLocaleId = 1031 WHERE sPerson = 'Ann Lee'");
+            Database.Query("portraits", "UPDATE tPerson SET iPersonLocaleId = 1031 WHERE sPerson = 'Ann Lee'");
             (code, _) = Run.ImportAD(null, args);
             Assert.Equal(0, code);
             Assert.Equal("Ann Lee,1031,/9j/4AAQSkZJRgAB/9k=,0936618C04C6C867C2B88B42599F873BE1586DA262BB2AFAF127849FD5F873FE | Eva Horvath,1051,, | "
                 + "John Smith,1033,, | Peter Novak,1029,/9j/2wBDAAj/2Q==,9AF6C7193E0E3D5CFFF8832ACE07A66F9B626C4EF84A00AAD69BBD5F2EC25F87",
-                People("j10_portraits", sql));
+                People("portraits", sql));
         }
 
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 namespace ImportAD.Tests
 {
     /// <summary>
-    /// J4-J8: /users imports (people, roles, members, managers, removal, foreign principals), run as a
+    /// /users imports (people, roles, members, managers, removal, foreign principals), run as a
     /// user runs them against the sample directory and a fresh database; then the rules they rest on.
     /// </summary>
     public class UserImportTests
@@ -47,9 +47,9 @@ namespace ImportAD.Tests
             Database.Query(db, "select sPerson, iPersonId from tPerson").ToDictionary(r => (string)r[0], r => (int)r[1]);
 
         [Fact]
-        public void J4_PathNotInDirectoryOrWrongPasswordStops_RightLoginImports()
+        public void PathNotInDirectoryOrWrongPasswordStops_RightLoginImports()
         {
-            const string db = "j4_directory";
+            const string db = "users_directory";
             Database.Fresh(db);
             foreach (var (path, pswd) in new[] { ("OU=Nope,DC=corp,DC=local", "Passw0rd!"), (SalesOu, "wrong") })
             {
@@ -66,9 +66,9 @@ namespace ImportAD.Tests
         }
 
         [Fact]
-        public void J5_GroupPath_RoleMembersNestedGroupLogRegisteredUsersManagers_ThenPrimaryGroup()
+        public void GroupPath_RoleMembersNestedGroupLogRegisteredUsersManagers_ThenPrimaryGroup()
         {
-            const string db = "j5_group";
+            const string db = "users_group";
             Database.Fresh(db);
             var (code, output) = Users(db, Sales);
             Assert.Equal(0, code);
@@ -96,9 +96,9 @@ namespace ImportAD.Tests
         }
 
         [Fact]
-        public void J6_RootThenOuWithRemoveThenOutsidegroups_UpdateTheSameRows()
+        public void RootThenOuWithRemoveThenOutsidegroups_UpdateTheSameRows()
         {
-            const string db = "j6_ou";
+            const string db = "users_ou";
             Database.Fresh(db);
             Database.Query(db, "insert into tPerson (sPerson, sPersonLogin) values ('Johnny', @p0), ('Manual', null)", @"CORP\jsmith");
             Database.Query(db, "insert into tPerson (sPerson, sPersonAdGuid) values ('Gone', @p0)", Guid.NewGuid().ToString());
@@ -123,9 +123,9 @@ namespace ImportAD.Tests
         }
 
         [Fact]
-        public void J7_UserPathImportsThatUserOnly_RemoveWarned()
+        public void UserPathImportsThatUserOnly_RemoveWarned()
         {
-            const string db = "j7_user";
+            const string db = "users_user";
             Database.Fresh(db);
             Database.Query(db, "insert into tPerson (sPerson, sPersonAdGuid) values ('Gone', @p0)", Guid.NewGuid().ToString());
             var (code, output) = Users(db, "CN=John Smith,CN=Users,DC=corp,DC=local", "remove");
@@ -138,9 +138,9 @@ namespace ImportAD.Tests
         }
 
         [Fact]
-        public void J8_ForeignPrincipalResolvedInTrustedDomain_SkippedWhenItsDomainSaysSkip()
+        public void ForeignPrincipalResolvedInTrustedDomain_SkippedWhenItsDomainSaysSkip()
         {
-            const string db = "j8_fsp";
+            const string db = "users_foreign";
             Database.Fresh(db);
             // Sales also holds Lena Vogel of branch.local, which partner.local trusts; her principal comes
             // after Karl Berg's, whose domain is found first.
