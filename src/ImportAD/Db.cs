@@ -541,7 +541,7 @@ where iPersonId=@personId
                     // Only map keys that start with "@tPersonCust_" are custom columns. The column
                     // name is the rest of the key, for example "@tPersonCust_Cost" sets column
                     // Cost.
-                    if (item.Key.Length < "@tPersonCust_".Length || item.Key.Length < "@tPersonCust_".Length ||
+                    if (item.Key.Length < "@tPersonCust_".Length ||
                         !(item.Key.Substring(0, "@tPersonCust_".Length) == "@tPersonCust_"))
                     {
                         continue; //not a custom property
@@ -714,7 +714,7 @@ select scope_identity()";
                 if (i++ > MaxSqlValuesPerInsert)
                 {
                     cmd = cmd.TrimEnd(',');
-                    cmd += "\r\n"; ;
+                    cmd += "\r\n";
                     i = 0;
                 }
             }
@@ -810,7 +810,7 @@ where liRolePersonRoleId=@roleId
                 if (i++ > MaxSqlValuesPerInsert)
                 {
                     cmd = cmd.TrimEnd(',');
-                    cmd += "\r\n"; ;
+                    cmd += "\r\n";
                     i = 0;
                 }
             }
@@ -879,7 +879,7 @@ where rr.liRoleRoleRoleId=@roleId
 
         internal static void RemoveOldUsers(Dictionary<string, int> processedUsers)
         {
-            Log(String.Format("Entered"));
+            Log("Entered");
 
             // Only the ids in processedUsers mark a person as still present. An empty dictionary
             // lets the update below stamp every matching directory-sourced person as removed.
@@ -893,7 +893,7 @@ where rr.liRoleRoleRoleId=@roleId
                 if (i++ > MaxSqlValuesPerInsert)
                 {
                     cmd = cmd.TrimEnd(',');
-                    cmd += "\r\n"; ;
+                    cmd += "\r\n";
                     i = 0;
                 }
             }
@@ -926,7 +926,7 @@ WHERE bPersonSystem=0
 
         internal static void AddAllUsersToRegisteredUsersGroup()
         {
-            Log(String.Format("Adding users to 'Registered Users' group..."));
+            Log("Adding users to 'Registered Users' group...");
             // Every non-guest person missing from each role with the registered-users behaviour is
             // added. The pairs are collected into @mem first, so the insert does not read
             // tRolePerson while it writes to it.
@@ -1133,7 +1133,7 @@ INSERT INTO ##tmp (id, val, inherit) VALUES (@propId, @val, @inh)";
                                 propAttr = "cn";
                                 NewVal = AD.ParamStringOrEmpty(de, propAttr);
                                 if (IsNameWithDomain() && NewVal.Length > 0)
-                                    NewVal = String.Format("{0}.{1}", NewVal, AD.GetFQDN((DirectoryEntry)de));
+                                    NewVal = String.Format("{0}.{1}", NewVal, AD.GetFQDN(de));
                             }
                             else if (propKind == 2)//if it's a Date property
                             {
@@ -1281,7 +1281,7 @@ end";
         {
             // Computers use the class from the AM.DefaultComputerClass property instead of the
             // enum value. Every other class is passed through as is.
-            int cls = (amClass == AM.Class.Computer) ? (int)DefaultComputerClass : (int)amClass;
+            int cls = (amClass == AM.Class.Computer) ? DefaultComputerClass : (int)amClass;
             using (SqlCommand comm = new SqlCommand("", Con))
             {
                 //find up template
@@ -1430,7 +1430,7 @@ where intNodeId=@nodeId";
                     // SiteNameWithDomain is on, which mirrors how UpdateNodeProps builds the name.
                     string ValueToMatch = de.Properties["cn"].Value.ToString().ToLower();
                     if (IsNameWithDomain())
-                        ValueToMatch = String.Format("{0}.{1}", ValueToMatch, AD.GetFQDN((DirectoryEntry)de).ToLower());
+                        ValueToMatch = String.Format("{0}.{1}", ValueToMatch, AD.GetFQDN(de).ToLower());
                     comm.Parameters.Add("value", SqlDbType.NVarChar, 255).Value = ValueToMatch;
                 }
                 else

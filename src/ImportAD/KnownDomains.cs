@@ -176,7 +176,7 @@ namespace Mimerex.ImportAD
                 Log("Searching for trusted domains in: " + this.LdapPath);
                 using (DirectoryEntry root = new DirectoryEntry(this.LdapPath, this.Credentials.UserName, this.Credentials.UserPswd))
                 {
-                    using (DirectorySearcher trustedDomainsSearcher = new DirectorySearcher(root, String.Format("(objectClass=trustedDomain)")))
+                    using (DirectorySearcher trustedDomainsSearcher = new DirectorySearcher(root, "(objectClass=trustedDomain)"))
                     {
                         using SearchResultCollection trustedDomains = trustedDomainsSearcher.FindAll();
                         foreach (SearchResult trustedDomain in trustedDomains)
@@ -418,7 +418,7 @@ namespace Mimerex.ImportAD
                 // is domain new?
                 if (!Domains.ContainsKey(newDomain.SID))
                 {
-                    Domains.Add((string)newDomain.SID, newDomain);
+                    Domains.Add(newDomain.SID, newDomain);
 
                     // is it domain we are looking for?
                     if (newDomain.SID == searchedSid)

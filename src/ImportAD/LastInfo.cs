@@ -200,7 +200,7 @@ namespace Mimerex.ImportAD
 		{
 			string searchRoot = AD.GetAdRoot(obj);
 			using (DirectoryEntry root = new DirectoryEntry(searchRoot, AD.UserName, AD.UserPswd))
-			using (DirectorySearcher searcher = new DirectorySearcher(root, string.Format("(objectClass=trustedDomain)")))
+			using (DirectorySearcher searcher = new DirectorySearcher(root, "(objectClass=trustedDomain)"))
 			{
 				using SearchResultCollection res = searcher.FindAll();
 				foreach (SearchResult r in res)
