@@ -44,7 +44,7 @@ namespace Mimerex.ImportAD
                 // every access and then replaced by 5.
                 if (_DefaultComputerClass == 0)
                     using (SqlCommand com = new SqlCommand("select iPropertyValue from tProperty where sProperty='AM.DefaultComputerClass'", Con))
-                        _DefaultComputerClass = (com.ExecuteScalar() as int?) ?? 5; //5==classId Computers (Počítače)
+                        _DefaultComputerClass = (com.ExecuteScalar() as int?) ?? (int)AM.Class.DesktopComputer; //5==classId Computers (Počítače)
                 return _DefaultComputerClass;
             }
         }
