@@ -427,7 +427,7 @@ namespace Mimerex.ImportAD
 		}
 
 		/// <summary>
-		/// http://.com/questions/473696/casting-activedirectory-value-to-long-int64-vb-net
+		/// http://stackoverflow.com/questions/473696/casting-activedirectory-value-to-long-int64-vb-net
 		/// </summary>
 		public static long ConvertADSLargeIntegerToInt64(object adsLargeInteger)
 		{

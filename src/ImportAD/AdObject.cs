@@ -63,14 +63,14 @@ namespace Mimerex.ImportAD
             {
                 // The Windows Security Model
                 // S-1-5-21-...-500 RID of Administrator account object
-                // http://.com/questions/3987275/get-users-rid-information-in-active-directory
+                // http://stackoverflow.com/questions/3987275/get-users-rid-information-in-active-directory
                 // http://msdn.microsoft.com/en-us/library/aa379649.aspx
 
-                int icGlobalID = 0;
+                int rid = 0;
                 // The RID is the last SID component, for example 500 in "S-1-5-21-...-500". It is
                 // 0 if that component cannot be parsed.
-                int.TryParse(SID.Substring(SID.LastIndexOf('-') + 1), out icGlobalID);
-                return icGlobalID;
+                int.TryParse(SID.Substring(SID.LastIndexOf('-') + 1), out rid);
+                return rid;
             }
         }
 
