@@ -1176,10 +1176,10 @@ INSERT INTO ##tmp (id, val, inherit) VALUES (@propId, @val, @inh)";
                                 NewVal = AD.ParamStringOrEmpty(de, propAttr);
                                 // LCID 1033 (en-US) forces a dot as the decimal separator,
                                 // whatever the machine's culture is.
-                                CultureInfo extensiveCultureInfo = new CultureInfo(1033);
+                                CultureInfo enUsCultureInfo = new CultureInfo(1033);
                                 object fVal = AD.ParamFloatOrNull(de, propAttr);
                                 if (fVal != DBNull.Value)
-                                    NewVal = ((double)fVal).ToString(@"",extensiveCultureInfo);
+                                    NewVal = ((double)fVal).ToString(@"",enUsCultureInfo);
                                 else
                                 {
                                     NewVal = "";

@@ -280,7 +280,7 @@ namespace Mimerex.ImportAD
                 return ResolveResult.Ignored;
             }
 
-            // get1 domain SID
+            // get domain SID
             string trustedDomainSid = AD.DomainSidFromObjectSid(fspSid);
             Log(String.Format("Trusted domain SID: {0}", trustedDomainSid));
 
