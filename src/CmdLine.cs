@@ -90,7 +90,7 @@ namespace Mimerex.ImportAD.Util
 					if (target != "@company" && target != "@personalnumber")
 					if
 					(
-						target.Length <= "@tPersonCus.".Length ||
+						target.Length <= "@tPersonCust.".Length ||
 						!Mimerex.ImportAD.Db.GetCustomPropertyMap().ContainsKey("@tPersonCust_" + target.Substring("@tPersonCust.".Length))
 					)
 						return false;
