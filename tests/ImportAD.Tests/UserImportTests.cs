@@ -14,8 +14,10 @@ namespace ImportAD.Tests
         const string Fsp = "CN={0},CN=ForeignSecurityPrincipals,DC=corp,DC=local";
 
         /// <summary>Runs /users (its options first in more) on the path, into database db.</summary>
-        static (int Code, string Out) Users(string db, string path, params string[] more) =>
-            Run.ImportAD(null, new[] { "/adpath", "LDAP://" + path, "/server", "127.0.0.1", "/db", db, "/users" }.Concat(more).ToArray());
+        static (int Code, string Out) Users(string db, string path, params string[] more) => Run.ImportAD(null, UsersArgs(db, path, more));
+
+        static string[] UsersArgs(string db, string path, string[] more) =>
+            new[] { "/adpath", "LDAP://" + path, "/server", "127.0.0.1", "/db", db, "/users" }.Concat(more).ToArray();
 
         /// <summary>Runs /users as Users does, against the directory text ldif.</summary>
         static (int Code, string Out) UsersIn(string ldif, string db, string path, params string[] more)
@@ -24,7 +26,7 @@ namespace ImportAD.Tests
             File.WriteAllText(file, ldif);
             try
             {
-                return Run.ImportAD(file, new[] { "/adpath", "LDAP://" + path, "/server", "127.0.0.1", "/db", db, "/users" }.Concat(more).ToArray());
+                return Run.ImportAD(file, UsersArgs(db, path, more));
             }
             finally
             {
