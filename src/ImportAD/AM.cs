@@ -19,7 +19,7 @@ namespace Mimerex.ImportAD
         {
             set
             {
-                AdImportedFoderNodeId = value;
+                AdImportedFolderNodeId = value;
             }
         }
 
@@ -39,11 +39,11 @@ namespace Mimerex.ImportAD
         /// </summary>
         private static int GetImportFolderNodeId()
         {
-            if (AdImportedFoderNodeId > 0)
-                return AdImportedFoderNodeId;
+            if (AdImportedFolderNodeId > 0)
+                return AdImportedFolderNodeId;
 
-            AdImportedFoderNodeId = Db.GetAdImportFolderNodeId();
-            return AdImportedFoderNodeId;
+            AdImportedFolderNodeId = Db.GetAdImportFolderNodeId();
+            return AdImportedFolderNodeId;
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ order by Prio asc"
             AdLoadFolder = 34,
         }
 
-        private static int AdImportedFoderNodeId = 0;
+        private static int AdImportedFolderNodeId = 0;
 
         private static Dictionary<String, int> MapAdGuid2NodeId = new Dictionary<string, int>();
         private static bool AddToTempTable = false;

@@ -183,7 +183,7 @@ namespace Mimerex.ImportAD
 			// The member lists replace the role's users and groups. Members that were skipped are
 			// therefore not linked.
 			Db.SetRoleMemberUsers(roleId, memberUserIds);
-			Db.SetRoleMemeberGroups(roleId, memberGroupIds);
+			Db.SetRoleMemberGroups(roleId, memberGroupIds);
 			#endregion Process users
 			Log("------------ Return ---------------------");
 		}

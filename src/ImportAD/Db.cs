@@ -796,7 +796,7 @@ where liRolePersonRoleId=@roleId
         /// </summary>        
         /// <param name="roleId">The role identifier</param>
         /// <param name="memberRoles">The identifiers of member roles</param>
-        internal static void SetRoleMemeberGroups(int roleId, List<int> memberRoles)
+        internal static void SetRoleMemberGroups(int roleId, List<int> memberRoles)
         {
             Log("Entered, roleID: {0}, memberRoles count: {1}", roleId, memberRoles.Count);
 
@@ -1006,7 +1006,7 @@ select RoleId,PersonId from @mem;", Con))
 
         public static int GetAdImportFolderNodeId()
         {
-            Log("Finding AdImportedFoderNodeId...");
+            Log("Finding AdImportedFolderNodeId...");
             int nodeID = 0;
             using (SqlCommand comm = new SqlCommand("select top 1 intNodeId from tblNode where bolHidden=0 and lintClassId=@classId", Con))
             {
@@ -1016,7 +1016,7 @@ select RoleId,PersonId from @mem;", Con))
                 //if preferences folder doesn't found create it...
                 if (nodeID == 0)
                 {
-                    Log("AdImportedFoderNodeId not found, creating new folder...");
+                    Log("AdImportedFolderNodeId not found, creating new folder...");
                     // The new folder node is registered as its own parent in tblNodeParent.
                     comm.CommandText = @"
 declare @newid int
@@ -1029,7 +1029,7 @@ select @newid";
                 }
             }
 
-            Log("returning AdImportedFoderNodeId={0}", nodeID);
+            Log("returning AdImportedFolderNodeId={0}", nodeID);
             return nodeID;
         }
 

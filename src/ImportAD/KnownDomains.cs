@@ -163,7 +163,7 @@ namespace Mimerex.ImportAD
         /// Set only when the trust search fails with the access-denied COM error; other failures
         /// leave it false.
         /// </summary>
-        public bool AccesDenied;
+        public bool AccessDenied;
         /// <summary>
         /// Adds one KnownDomain per trustedDomain object under this domain, keyed by its SID. Each
         /// new KnownDomain reads its remaining settings from the database in its constructor, so
@@ -213,14 +213,14 @@ namespace Mimerex.ImportAD
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
-                // This single error code is turned into a warning plus the AccesDenied flag; every
+                // This single error code is turned into a warning plus the AccessDenied flag; every
                 // other COM error only logs, and both leave whatever trusts were collected before
                 // the failure.
                 if (ex.ErrorCode == -2147023570) // access denied
                 {
                     Log("Exception (0x8007052E): Access denied: " + this.FQDN);
                     Program.WriteYellowLine("Warning: can't access domain: " + this.FQDN + ", access denied");
-                    this.AccesDenied = true;
+                    this.AccessDenied = true;
                     return;
                 }
                 else
