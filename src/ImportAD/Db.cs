@@ -1085,7 +1085,7 @@ where p.lintNodeId=@nodeId", (inclKey) ? "" : " and m.bolKey=0"), Con))
                     int propId = (row["intPropertyId"] as int?) ?? 0;
                     int propKind = (row["KindDataTypeId"] as int?) ?? 1;
                     string propAttr = row["txtADAttr"].ToString();
-                    bool? inher = (row["bolInheritable"] as bool?) ?? false;
+                    bool inher = (row["bolInheritable"] as bool?) ?? false;
                     string OldVal = row["txtValue"].ToString();
                     Log("PropertyId: {0}, AdAttr: {1}, Inherit: {2}", propId, propAttr, inher);
 
@@ -1330,10 +1330,10 @@ where pc.lintClassId=@class";
                 comm.Parameters.Add("name", SqlDbType.NVarChar, 255).Value = name;
                 comm.Parameters.Add("templateClass", SqlDbType.Int).Value = cls;
                 comm.Parameters.Add("target", SqlDbType.Int).Value = (tmpId > 0) ? tmpId : parentId;
-                SqlParameter prmRetValm = comm.Parameters.Add("RETURN_VALUE", SqlDbType.Int);
-                prmRetValm.Direction = ParameterDirection.ReturnValue;
+                SqlParameter prmNodeId = comm.Parameters.Add("RETURN_VALUE", SqlDbType.Int);
+                prmNodeId.Direction = ParameterDirection.ReturnValue;
                 comm.ExecuteNonQuery();
-                var nodeId = prmRetValm.Value as int? ?? 0;
+                var nodeId = prmNodeId.Value as int? ?? 0;
 
                 //update node state and AD guid
                 comm.CommandType = CommandType.Text;

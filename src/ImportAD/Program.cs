@@ -437,7 +437,7 @@ Copyright (c) 2017 MIMEREX, spol. s r.o.
                 // outsidegroups.
                 if ((options != null) && (options.Length > 0))
                 {
-                    foreach (string option in (options.Split(',')))
+                    foreach (string option in options.Split(','))
                     {
                         switch (option)
                         {
@@ -469,7 +469,7 @@ Copyright (c) 2017 MIMEREX, spol. s r.o.
                 string options = CmdLine[CmdParam.Objects].Value;
                 if ((options != null) && (options.Length > 0))
                 {
-                    foreach (string option in (options.Split(',')))
+                    foreach (string option in options.Split(','))
                     {
                         switch (option)
                         {
